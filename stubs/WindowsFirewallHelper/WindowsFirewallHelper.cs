@@ -48,15 +48,9 @@ namespace WindowsFirewallHelper.FirewallRules
         public FirewallWASRule(string name, FirewallAction action, FirewallDirection direction, FirewallProfiles profiles)
         {
             Name = name;
-            Action = action;
-            Direction = direction;
-            Profiles = profiles;
         }
 
         public string Name { get; }
-        public FirewallAction Action { get; }
-        public FirewallDirection Direction { get; }
-        public FirewallProfiles Profiles { get; }
         public FirewallProtocol Protocol { get; set; }
         public IAddress[] RemoteAddresses { get; set; }
         public ushort[] RemotePorts { get; set; }
