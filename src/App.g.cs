@@ -21,14 +21,14 @@ namespace BF6_Region_Lock {
         private static extern int SetProcessDpiAwareness(int awareness);
 
         [global::System.Runtime.InteropServices.DllImportAttribute("user32.dll", EntryPoint="SetProcessDpiAwarenessContext")]
-        private static extern bool SetProcessDpiAwarenessContext(int dpiContext);
+        private static extern bool SetProcessDpiAwarenessContext(IntPtr dpiContext);
 
 		protected override void OnStartup(global::System.Windows.StartupEventArgs e) {
             if (Environment.OSVersion.Version >= new Version(6, 3, 0))
             {
                 if (Environment.OSVersion.Version >= new Version(10, 0, 15063))
                 {
-                    SetProcessDpiAwarenessContext(-4);
+                    SetProcessDpiAwarenessContext(new IntPtr(-4));
                 }
                 else if (Environment.OSVersion.Version >= new Version(10, 0, 10240))
                 {

@@ -362,6 +362,8 @@ me-south-1 = 中东巴林
                         try
                         {
                             if (i > 0) Thread.Sleep(300); // 包之间的间隔
+                            // 丢弃上一个探测超时后才到的回包，免得被当作本次的回包
+                            SafeClearReceiveBuffer(udp);
 
                             // 探测包：4 字节 "ping" + 4 字节计数器
                             var packet = new byte[knockData.Length + 4];
