@@ -333,7 +333,7 @@ me-south-1 = 中东巴林
             if (string.IsNullOrWhiteSpace(testHost))
                 return;
 
-            byte[] knockData = StringToHex("70696E67"); // "ping" 的十六进制渲染
+            byte[] knockData = HexToBytes("70696E67"); // "ping" 的十六进制渲染
 
             int successCount = 0;
             var rtts = new List<double>();
@@ -542,7 +542,7 @@ me-south-1 = 中东巴林
             }
         }
 
-        private static byte[] StringToHex(string hex)
+        private static byte[] HexToBytes(string hex)
         {
             int len = hex.Length;
             // The input is read two hex characters per byte, so it is expected to have an even
